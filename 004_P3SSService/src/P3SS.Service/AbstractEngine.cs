@@ -205,4 +205,30 @@ namespace P3SS.Engine
             }
         }
     }
+
+    /// <summary>
+    /// Kind of message an engine reports.
+    /// </summary>
+    public enum MessageType
+    {
+        Information,
+        Error,
+        Debug
+    }
+
+    /// <summary>
+    /// Message reported by an engine through MessageOccurred.
+    /// </summary>
+    public class EngineMessageEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Message text
+        /// </summary>
+        public string Message { get; set; }
+
+        /// <summary>
+        /// Kind of message
+        /// </summary>
+        public MessageType TypeOfMessage { get; set; }
+    }
 }

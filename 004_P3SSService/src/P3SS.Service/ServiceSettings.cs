@@ -258,4 +258,20 @@ namespace P3SS.Settings
             }
         }
     }
+
+    /// <summary>
+    /// UIDs collected from one POP3 account, as kept in the UIDL file.
+    /// </summary>
+    public class UIDLContainerItem
+    {
+        /// <summary>
+        /// UIDs already collected
+        /// </summary>
+        public string[] UIDLs { get; set; }
+
+        /// <summary>
+        /// POP3 account the UIDs belong to (Pop3Engine.ToString())
+        /// </summary>
+        public string POP3Server { get; set; }
+    }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using P3SS.FailedMail;
 using P3SS.Networking;
 
 namespace P3SS.Engine
@@ -294,5 +293,15 @@ namespace P3SS.Engine
             return returnList;
         }
 
+    }
+
+    /// <summary>
+    /// Which addresses a forwarded message is submitted to.
+    /// </summary>
+    public enum EmailToFilter
+    {
+        SpecificAddress,
+        FilterDomain,
+        AllToHeaders
     }
 }

@@ -8,11 +8,13 @@ namespace P3SS.Engine
         private string _MailItem;
         private string _FailureReason;
         private string _EmailAddress;
+        private string _SMTPServer;
 
         public FailedMailItem() {
             FailureReason = "";
             MailItem = "";
             EmailAddress = "";
+            SMTPServer = "";
         }
 
         [XmlIgnore]
@@ -27,6 +29,7 @@ namespace P3SS.Engine
         }
         public string FailureReason { get => _FailureReason; set => _FailureReason = value; }
         public string EmailAddress { get => _EmailAddress; set => _EmailAddress = value; }
+        public string SMTPServer { get => _SMTPServer; set => _SMTPServer = value; }
         public override string ToString()
         {
             string retStr = "";

@@ -10,6 +10,7 @@ namespace P3SS.Networking
 	{
 		/*Member Variables*/
 		private Boolean useAPOP = false;
+		private Boolean checkServerCapabilities = false;
 		
 		/*Constructors*/
 		public Pop3Protocol() : base()
@@ -30,6 +31,7 @@ namespace P3SS.Networking
 			username = inPop3Protocol.Username;
 			password = inPop3Protocol.Password;
 			useAPOP = inPop3Protocol.UseAPOP;
+			checkServerCapabilities = inPop3Protocol.CheckServerCapabilities;
 			encryption = inPop3Protocol.Encryption;
 			serverCapabilities = inPop3Protocol.ServerCapabilities;
 		}
@@ -39,6 +41,12 @@ namespace P3SS.Networking
 		{
 			get { return useAPOP; }
 			set { useAPOP = value; }
+		}
+		
+		public Boolean CheckServerCapabilities
+		{
+			get { return checkServerCapabilities; }
+			set { checkServerCapabilities = value; }
 		}
 		
 		/*Functions*/
