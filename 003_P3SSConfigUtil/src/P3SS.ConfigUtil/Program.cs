@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+
+namespace P3SS.ConfigUtil
+{
+    static class Program
+    {
+        // Methods
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new frmMain());
+        }
+    }
+}
