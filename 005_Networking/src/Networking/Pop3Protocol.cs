@@ -148,7 +148,7 @@ namespace P3SS.Networking
 				MatchCollection unmatched = rex.Matches(returnData);
 				foreach(Match m in unmatched)
 				{
-					retVal.Add(Int32.Parse(m.Groups[1].Value), m.Groups[2].Value);
+					retVal.Add(Int32.Parse(m.Groups[1].Value), m.Groups[2].Value.Trim());
 				}
 			}
 			else

@@ -38,7 +38,7 @@ namespace P3SS.Networking
 			returnData = innerProtocol.ReadLine();
 			if(returnData.StartsWith("220"))
 			{
-				returnData = innerProtocol.WriteCommand("EHLO " + hostname);
+				returnData = writeMultiLineCommand("EHLO " + hostname);
 				if(returnData.StartsWith("250"))
 				{
 					serverCapabilities = returnData;
@@ -50,7 +50,7 @@ namespace P3SS.Networking
 						{
 							innerProtocol.UseSSL();
 							
-							returnData = innerProtocol.WriteCommand("EHLO " + hostname);
+							returnData = writeMultiLineCommand("EHLO " + hostname);
 							if(returnData.StartsWith("250"))
 							{
 								serverCapabilities = returnData;
@@ -105,6 +105,19 @@ namespace P3SS.Networking
 			}
 			
 			innerProtocol = null;
+		}
+		
+		//Sends a command and reads its reply up to the last line, the one whose code is followed by a space
+		private String writeMultiLineCommand(String command)
+		{
+			String returnData = innerProtocol.WriteCommand(command);
+			String newData = returnData;
+			while(newData.Length > 0 && !Regex.IsMatch(returnData, "(^|\n)[0-9]{3}( [^\r\n]*)?\r\n$"))
+			{
+				newData = innerProtocol.ReadLine();
+				returnData += newData;
+			}
+			return returnData;
 		}
 		
 		private void innerSubmitMail(String to, String from , String mail)

@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using P3SS.MailEngine;
+using Xunit;
+
+namespace P3SS.Tests
+{
+    public class OlderClassesTests
+    {
+        [Fact]
+        public void Pop3Client_GetAllMail_CollectsUnseenMessagesByUid()
+        {
+            using (ScriptedPeer peer = ScriptedPeer.Pop3("secret", Pop3EngineTests.Message1, Pop3EngineTests.Message2))
+            {
+                Pop3Client client = new Pop3Client() { Server = "127.0.0.1", Port = peer.Port, Username = "alice", Password = "secret" };
+                client.CurrentUids.Add("uid-1");
+
+                List<string> mail = client.GetAllMail();
+
+                Assert.StartsWith(Pop3EngineTests.Message2, Assert.Single(mail));
+                Assert.Equal(new[] { "uid-1", "uid-2" }, client.CurrentUids);
+            }
+        }
+
+        [Fact]
+        public void SmtpEngine_KeepsRefusedMail_AndRetryFailedMessagesSendsIt()
+        {
+            bool accepting = false;
+            using (ScriptedPeer peer = ScriptedPeer.Smtp(rcpt => accepting))
+            {
+                SmtpEngine engine = new SmtpEngine() { Server = "127.0.0.1", Port = peer.Port, EmailAddress = "me@home.net" };
+
+                // The message as Pop3Client collects it, with the POP3 terminator
+                engine.SubmitAllMail(new List<string> { Pop3EngineTests.Message1 + "\r\n.\r\n" });
+                Assert.Single(engine.FailedMessages);
+
+                accepting = true;
+                engine.RetryFailedMessages();
+                Assert.Empty(engine.FailedMessages);
+                Assert.Contains("RCPT TO:<me@home.net>", peer.Lines);
+                Assert.Contains("MAIL FROM:<sender@example.org>", peer.Lines);
+                Assert.Contains("Hello.", peer.Lines);
+            }
+        }
+
+        [Fact]
+        public void MailCheckSettings_SaveSettings_ThenLoadSettings_GivesTheSameValues()
+        {
+            using (new SettingsFilesKept())
+            {
+                P3SS.Settings.Settings settings = new P3SS.Settings.Settings() { MinutesBetweenChecks = 12, ShowDebugMessages = true };
+                settings.Accounts.Add(new P3SS.Settings.Account());
+                settings.Accounts[0].Pop3Account.Server = "pop.example.com";
+
+                P3SS.Settings.Settings.SaveSettings(settings);
+                P3SS.Settings.Settings loaded = P3SS.Settings.Settings.LoadSettings();
+
+                Assert.Equal(12, loaded.MinutesBetweenChecks);
+                Assert.True(loaded.ShowDebugMessages);
+                Assert.Equal(settings.Accounts, loaded.Accounts);
+            }
+        }
+    }
+}
