@@ -39,7 +39,7 @@ namespace P3SS.Tests
             get { lock (lines) return new List<string>(lines); }
         }
 
-        /// <summary>Waits until a recorded line satisfies the condition.</summary>
+        /// <summary>Waits until the recorded lines satisfy the condition.</summary>
         public bool WaitFor(Func<List<string>, bool> condition, int milliseconds = 20000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
