@@ -40,11 +40,14 @@ namespace P3SS.MailEngine
             string returnValue = "";
             byte[] buffer = new byte[BUFFER_SIZE];
             int numberOfBytesRead = 0;
+            //UTF-8, as Write sends; the decoder keeps a character split between two reads
+            System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
+            char[] characters = new char[BUFFER_SIZE + 1];
 
             do
             {
                 numberOfBytesRead = myStream.Read(buffer, 0, BUFFER_SIZE);
-                returnValue += System.Text.Encoding.ASCII.GetString(buffer, 0, numberOfBytesRead);
+                returnValue += new string(characters, 0, decoder.GetChars(buffer, 0, numberOfBytesRead, characters, 0));
             } while (numberOfBytesRead > 0 && !returnValue.EndsWith("\r\n"));
 
             return returnValue;

@@ -203,7 +203,7 @@ namespace P3SS.MailEngine
                             logError("Server doesn't support APOP (no timestamp sent)", serverResponse);
                         }
                     }
-                    else
+                    else if (!explicitFailed) //never send the password in clear when TLS was asked for
                     {
                         //Pass username
                         serverResponse = myStream.WriteCommand("USER " + username);
@@ -254,12 +254,15 @@ namespace P3SS.MailEngine
                 myStream.WriteCommand("QUIT");
                 logDebugMessage("QUIT ok");
                 myStream.Flush();
-                myStream.Close();
-                myTcpClient.Close();
             }
             catch (Exception ex)
             {
                 logError("Error when disconnecting", ex);
+            }
+            finally
+            {
+                if (myStream != null) myStream.Close();
+                if (myTcpClient != null) myTcpClient.Close();
             }
         }
 
@@ -461,13 +464,13 @@ namespace P3SS.MailEngine
                         returnValue = innerGetMailThenDelete();
                     }
                 }
-
-                Disconnect();
             }
             catch (Exception ex)
             {
                 logError("Uncaught exception occurred", ex);
             }
+
+            Disconnect();
 
             RaiseInformationMessage("Collected " + returnValue.Count + " for POP account " + ToString());
 

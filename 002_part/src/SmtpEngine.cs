@@ -248,9 +248,9 @@ namespace P3SS.MailEngine
                 try
                 {
                     //if the text ends with .\r\n then remove it before sending as SMTP server will add another. If the user typed it in don't make it go through twice
-                    if (data.Trim().EndsWith("."))
+                    if (data.Trim().EndsWith("\r\n."))
                     {
-                        data = data.Trim().Substring(0, data.Length - 2).Trim();
+                        data = data.Trim().Substring(0, data.Trim().Length - 3).Trim();
                     }
                 }
                 catch (Exception)

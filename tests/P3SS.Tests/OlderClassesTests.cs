@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using P3SS.MailEngine;
 using Xunit;
 
@@ -22,6 +23,30 @@ namespace P3SS.Tests
         }
 
         [Fact]
+        public void Pop3Client_WhenStartTlsIsRefused_SendsNoPassword()
+        {
+            using (ScriptedPeer peer = ScriptedPeer.Pop3("secret", Pop3EngineTests.Message1))
+            {
+                Pop3Client client = new Pop3Client() { Server = "127.0.0.1", Port = peer.Port, Username = "alice", Password = "secret", Encryption = EncryptionType.Explicit };
+
+                Assert.Empty(client.GetAllMail());
+                Assert.Equal(new[] { "STLS", "QUIT" }, peer.Lines);
+            }
+        }
+
+        [Fact]
+        public void Pop3Client_WhenARetrievalReadTimesOut_StillQuits()
+        {
+            using (ScriptedPeer peer = ScriptedPeer.Pop3("secret", new string[] { null }))
+            {
+                Pop3Client client = new Pop3Client() { Server = "127.0.0.1", Port = peer.Port, Username = "alice", Password = "secret" };
+
+                Assert.Empty(client.GetAllMail());
+                Assert.Equal(new[] { "RETR 1", "QUIT" }, peer.Lines.Skip(3));
+            }
+        }
+
+        [Fact]
         public void SmtpEngine_KeepsRefusedMail_AndRetryFailedMessagesSendsIt()
         {
             bool accepting = false;
@@ -29,9 +54,9 @@ namespace P3SS.Tests
             {
                 SmtpEngine engine = new SmtpEngine() { Server = "127.0.0.1", Port = peer.Port, EmailAddress = "me@home.net" };
 
-                // The message as Pop3Client collects it, with the POP3 terminator
-                engine.SubmitAllMail(new List<string> { Pop3EngineTests.Message1 + "\r\n.\r\n" });
-                Assert.Single(engine.FailedMessages);
+                // The message as Pop3Client collects it, with the POP3 terminator, and one whose text ends with a period
+                engine.SubmitAllMail(new List<string> { Pop3EngineTests.Message1 + "\r\n.\r\n", Pop3EngineTests.Message2 });
+                Assert.Equal(2, engine.FailedMessages.Count);
 
                 accepting = true;
                 engine.RetryFailedMessages();
@@ -39,6 +64,9 @@ namespace P3SS.Tests
                 Assert.Contains("RCPT TO:<me@home.net>", peer.Lines);
                 Assert.Contains("MAIL FROM:<sender@example.org>", peer.Lines);
                 Assert.Contains("Hello.", peer.Lines);
+                Assert.Contains("Again.", peer.Lines);
+                // One end of data a message
+                Assert.Equal(2, peer.Lines.Count(l => l == "."));
             }
         }
 

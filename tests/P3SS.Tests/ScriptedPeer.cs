@@ -109,7 +109,8 @@ namespace P3SS.Tests
 
         /// <summary>
         /// A POP3 server holding the messages (UIDs "uid-1", "uid-2", ...), accepting USER/PASS with the
-        /// password and any APOP (its test checks the digest), and keeping the messages on DELE.
+        /// password and any APOP (its test checks the digest), and keeping the messages on DELE; a null
+        /// message is never sent, so that the client's read times out.
         /// </summary>
         public static ScriptedPeer Pop3(string password, params string[] messages)
         {
@@ -127,7 +128,8 @@ namespace P3SS.Tests
                     case "UIDL":
                         return "+OK\r\n" + string.Concat(messages.Select((m, i) => (i + 1) + " uid-" + (i + 1) + "\r\n")) + ".\r\n";
                     case "RETR":
-                        return "+OK message follows\r\n" + messages[int.Parse(words[1]) - 1] + "\r\n.\r\n";
+                        string message = messages[int.Parse(words[1]) - 1];
+                        return message == null ? null : "+OK message follows\r\n" + message + "\r\n.\r\n";
                     case "DELE": return "+OK Marked to be deleted.\r\n";
                     case "QUIT": return "+OK Logging out.\r\n";
                     default: return "-ERR Unknown command.\r\n";
