@@ -73,6 +73,7 @@ namespace P3SS.Tests
                 Assert.Empty(engine.GetAllMail());
                 Assert.Contains(messages, m => m.TypeOfMessage == MessageType.Error && m.Message == "Auth error after giving password");
                 Assert.DoesNotContain(peer.Lines, l => l.StartsWith("RETR"));
+                Assert.Equal("QUIT", peer.Lines.Last());
             }
         }
     }

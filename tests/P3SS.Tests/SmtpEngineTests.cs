@@ -7,9 +7,9 @@ namespace P3SS.Tests
 {
     public class SmtpEngineTests
     {
-        // A message as Pop3Engine collects it, ending with the POP3 terminator
-        private const string Message = "From: \"Sender\" <sender@example.org>\r\nTo: alice@corp.com\r\nCc: bob@other.net\r\n"
-                                     + "Bcc: carol@corp.com\r\nSubject: hello\r\n\r\nBody.\r\n.\r\n";
+        // A message as Pop3Engine collects it, ending with the POP3 terminator, with a quoted header in its body
+        private const string Message = "From: \"Sender\" <sender@example.org>\r\nTo: alice@corp.com, dave@other.net\r\nCc: bob@other.net,\r\n"
+                                     + " erin@corp.com\r\nBcc: carol@corp.com\r\nSubject: hello\r\n\r\nBody.\r\n> To: frank@corp.com\r\n.\r\n";
 
         private static SmtpEngine Engine(ScriptedPeer peer, EmailToFilter filter)
         {
@@ -18,8 +18,8 @@ namespace P3SS.Tests
 
         [Theory]
         [InlineData(EmailToFilter.SpecificAddress, "me@home.net")]
-        [InlineData(EmailToFilter.FilterDomain, "alice@corp.com carol@corp.com")]
-        [InlineData(EmailToFilter.AllToHeaders, "alice@corp.com bob@other.net carol@corp.com")]
+        [InlineData(EmailToFilter.FilterDomain, "alice@corp.com erin@corp.com carol@corp.com")]
+        [InlineData(EmailToFilter.AllToHeaders, "alice@corp.com dave@other.net bob@other.net erin@corp.com carol@corp.com")]
         public void SubmitAllMail_SendsToTheFilteredAddressesFromTheSender(EmailToFilter filter, string recipients)
         {
             using (ScriptedPeer peer = ScriptedPeer.Smtp(rcpt => true))

@@ -207,6 +207,14 @@ namespace P3SS.Engine
                         rfcMessages.Count,
                         failedMessageCount),
                     null, MessageType.Information);
+
+                // Close the connection, which may already be closed or broken
+                try
+                {
+                    this.Protocol.Disconnect();
+                }
+                catch
+                { }
             }
 
             return rfcMessages;

@@ -275,18 +275,24 @@ namespace P3SS.Engine
         // on TO header regex
         private List<string> getToHeaderFromEmail(string message, string filter)
         {
-            Regex toHeaderRegex = new Regex(@"^\W*(to|cc|bcc):[^:]*?(""[^""]*"")?[^:]*?([a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]*)",
+            // A header with its folded lines, and each e-mail address in it
+            Regex toHeaderRegex = new Regex(@"^\W*(to|cc|bcc):(.*(\n[ \t].*)*)",
                                             RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            Regex emailAddressRegex = new Regex(@"[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]*");
             List<string> returnList = new List<string>();
 
-            // Collect all matches
-            MatchCollection matches = toHeaderRegex.Matches(message);
+            // Collect all matches in the headers, which end at the first blank line
+            int headersEnd = message.IndexOf("\r\n\r\n");
+            MatchCollection matches = toHeaderRegex.Matches(headersEnd < 0 ? message : message.Substring(0, headersEnd));
             foreach (Match headerMatch in matches)
             {
-                if (headerMatch.Groups[3].Value.EndsWith(filter))
+                foreach (Match addressMatch in emailAddressRegex.Matches(headerMatch.Groups[2].Value))
                 {
-                    // Add only things matching domain filter, otherwise everything passes
-                    returnList.Add(headerMatch.Groups[3].Value);
+                    if (addressMatch.Value.EndsWith(filter))
+                    {
+                        // Add only things matching domain filter, otherwise everything passes
+                        returnList.Add(addressMatch.Value);
+                    }
                 }
             }
 

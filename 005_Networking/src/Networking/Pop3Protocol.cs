@@ -212,8 +212,15 @@ namespace P3SS.Networking
 		
 		public void Disconnect()
 		{
-			String returnData = innerProtocol.WriteCommand("QUIT");
-			innerProtocol.Close();			//Close anyway, we may be "incorrect" but it is TCP so doesn't matter(?)
+			String returnData;
+			try
+			{
+				returnData = innerProtocol.WriteCommand("QUIT");
+			}
+			finally
+			{
+				innerProtocol.Close();			//Close anyway, we may be "incorrect" but it is TCP so doesn't matter(?)
+			}
 			
 			if(!returnData.StartsWith("+OK"))
 			{
