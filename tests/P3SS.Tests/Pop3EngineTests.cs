@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using P3SS.Engine;
+using P3SS.Networking;
 using Xunit;
 
 namespace P3SS.Tests
@@ -8,7 +10,9 @@ namespace P3SS.Tests
     public class Pop3EngineTests
     {
         internal const string Message1 = "From: \"Sender\" <sender@example.org>\r\nTo: alice@corp.com\r\nSubject: first\r\n\r\nHello.";
-        internal const string Message2 = "From: sender@example.org\r\nTo: bob@other.net\r\nSubject: second\r\n\r\nAgain.";
+        // With UTF-8 text, one of whose characters the first 1024 bytes of its RETR reply cut in two
+        internal static readonly string Message2 = "From: sender@example.org\r\nTo: bob@other.net\r\nSubject: second\r\n\r\n"
+                                                 + "Gr\u00fc\u00dfe " + new string('\u20ac', 300) + "\r\n" + new string('\u20ac', 300) + "\r\nAgain.";
 
         internal static Pop3Engine Engine(ScriptedPeer peer, string username, string password)
         {
@@ -20,6 +24,8 @@ namespace P3SS.Tests
         {
             using (ScriptedPeer peer = ScriptedPeer.Pop3("secret", Message1, Message2))
             {
+                // Each line of a reply, the CAPA list's among them, comes in a write of its own
+                peer.LineByLine = true;
                 Pop3Engine engine = Engine(peer, "alice", "secret");
                 engine.LeaveMailOnServer = true;
                 engine.CollectedUniqueIDs.Add("uid-1");
@@ -75,6 +81,19 @@ namespace P3SS.Tests
                 Assert.DoesNotContain(peer.Lines, l => l.StartsWith("RETR"));
                 Assert.Equal("QUIT", peer.Lines.Last());
             }
+        }
+
+        [Fact]
+        public void InnerProtocol_ReadUntilEnd_EndsWhenThePeerCloses()
+        {
+            ScriptedPeer peer = new ScriptedPeer("+OK ready\r\n", line => null);
+            InnerProtocol inner = new InnerProtocol("127.0.0.1", peer.Port, false);
+            Assert.Equal("+OK ready\r\n", inner.ReadLine());
+            peer.Dispose();
+
+            Task<string> rest = Task.Run(() => inner.ReadUntilEnd());
+            Assert.True(rest.Wait(10000));
+            Assert.Equal("", rest.Result);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace P3SS.Tests
@@ -77,7 +78,7 @@ namespace P3SS.Tests
             try
             {
                 NetworkStream stream = client.GetStream();
-                StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+                StreamReader reader = new StreamReader(stream, Encoding.UTF8);
                 write(stream, greeting);
                 string line;
                 while ((line = reader.ReadLine()) != null)
@@ -97,12 +98,12 @@ namespace P3SS.Tests
 
         private void write(NetworkStream stream, string reply)
         {
-            string[] parts = LineByLine ? reply.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(p => p + "\r\n").ToArray()
+            string[] parts = LineByLine ? Regex.Split(reply, "(?<=\r\n)").Where(p => p != "").ToArray()
                                         : new[] { reply };
             for (int i = 0; i < parts.Length; i++)
             {
                 if (i > 0) Thread.Sleep(50);
-                byte[] bytes = Encoding.ASCII.GetBytes(parts[i]);
+                byte[] bytes = Encoding.UTF8.GetBytes(parts[i]);
                 stream.Write(bytes, 0, bytes.Length);
             }
         }

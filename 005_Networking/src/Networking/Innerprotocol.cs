@@ -111,6 +111,8 @@ namespace P3SS.Networking
 			int count = 0;
 			bool incomplete = false;
 			int emptyReads = 0;
+			Decoder decoder = Encoding.UTF8.GetDecoder();		//UTF-8, as WriteLine sends; keeps a character split between two reads
+			char[] characters = new char[BUFFER_SIZE + 1];
 			
 			do
 			{
@@ -122,7 +124,7 @@ namespace P3SS.Networking
 				try
 				{
 					count = myStream.Read(buffer, 0, BUFFER_SIZE);
-					returnData += System.Text.Encoding.ASCII.GetString(buffer, 0, count);
+					returnData += new String(characters, 0, decoder.GetChars(buffer, 0, count, characters, 0));
 					if(count > 0)
 					{
 						emptyReads = 0;
@@ -271,7 +273,8 @@ namespace P3SS.Networking
 			byte[] buffer;
 			int count;
 			Boolean hitException = false;
-
+			Decoder decoder = Encoding.UTF8.GetDecoder();
+			char[] characters = new char[BUFFER_SIZE + 1];
 			
 			do
 			{
@@ -281,8 +284,8 @@ namespace P3SS.Networking
 				try
 				{
 					count = myStream.Read(buffer, 0, BUFFER_SIZE);
-					returnData += Encoding.ASCII.GetString(buffer, 0, count);
-					
+					returnData += new String(characters, 0, decoder.GetChars(buffer, 0, count, characters, 0));
+					if(count == 0) break;		//The peer closed the connection
 				}
 				catch (SocketException e)
 				{

@@ -106,6 +106,8 @@ namespace P3SS.Networking
 							returnData = innerProtocol.WriteCommand("CAPA");
 							if(returnData.StartsWith("+OK"))
 							{
+								//The list ends with a line holding only a dot, and may come after the first line
+								if(!returnData.EndsWith("\r\n.\r\n")) returnData += innerProtocol.ReadUntil("\r\n.");
 								serverCapabilities = returnData;
 							}							
 							else
