@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using P3SS.MailEngine;
 using Xunit;
@@ -85,6 +87,18 @@ namespace P3SS.Tests
                 Assert.Equal(12, loaded.MinutesBetweenChecks);
                 Assert.True(loaded.ShowDebugMessages);
                 Assert.Equal(settings.Accounts, loaded.Accounts);
+
+                // A settings file that cannot be written is reported
+                File.Delete(SettingsFilesKept.SettingsFile);
+                Directory.CreateDirectory(SettingsFilesKept.SettingsFile);
+                try
+                {
+                    Assert.ThrowsAny<Exception>(() => P3SS.Settings.Settings.SaveSettings(settings));
+                }
+                finally
+                {
+                    Directory.Delete(SettingsFilesKept.SettingsFile);
+                }
             }
         }
     }

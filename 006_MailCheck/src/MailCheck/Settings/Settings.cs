@@ -163,6 +163,8 @@ namespace P3SS.Settings
             }
             catch
             {
+                // Let the caller know that the settings were not saved
+                throw;
             }
         }
 
