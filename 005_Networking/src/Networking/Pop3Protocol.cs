@@ -106,8 +106,13 @@ namespace P3SS.Networking
 							returnData = innerProtocol.WriteCommand("CAPA");
 							if(returnData.StartsWith("+OK"))
 							{
-								//The list ends with a line holding only a dot, and may come after the first line
-								if(!returnData.EndsWith("\r\n.\r\n")) returnData += innerProtocol.ReadUntil("\r\n.");
+								//The list ends with a line holding only a dot, and may come in more than one read
+								String newData = returnData;
+								while(newData.Length > 0 && !returnData.EndsWith("\r\n.\r\n"))
+								{
+									newData = innerProtocol.ReadLine();
+									returnData += newData;
+								}
 								serverCapabilities = returnData;
 							}							
 							else
