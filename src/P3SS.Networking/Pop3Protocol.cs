@@ -152,8 +152,8 @@ namespace P3SS.Networking
 			
 			if(returnData.StartsWith("+OK"))
 			{
-				MatchCollection unmatched = rex.Matches(returnData);
-				foreach(Match m in unmatched)
+				MatchCollection matches = rex.Matches(returnData);
+				foreach(Match m in matches)
 				{
 					retVal.Add(Int32.Parse(m.Groups[1].Value), m.Groups[2].Value.Trim());
 				}
@@ -173,10 +173,10 @@ namespace P3SS.Networking
 			
 			if(returnData.StartsWith("+OK"))
 			{
-				Match unmatched = rex.Match(returnData);
-				if(unmatched.Success)
+				Match match = rex.Match(returnData);
+				if(match.Success)
 				{
-					retVal = Int32.Parse(unmatched.Groups[1].Value);
+					retVal = Int32.Parse(match.Groups[1].Value);
 				}
 				else
 				{

@@ -198,10 +198,10 @@ namespace P3SS.Settings
             FileStream fS = null;
             try
             {
-                XmlSerializer p3ss2s = new XmlSerializer(typeof(ServiceSettings));
+                XmlSerializer settingsSerializer = new XmlSerializer(typeof(ServiceSettings));
                 fS = new FileStream(SETTINGS_FILE,
                                            FileMode.Open, FileAccess.Read);
-                s = (ServiceSettings)p3ss2s.Deserialize(fS);
+                s = (ServiceSettings)settingsSerializer.Deserialize(fS);
                 fS.Close();
             }
             catch
@@ -227,7 +227,7 @@ namespace P3SS.Settings
         public static void SaveSettings(ServiceSettings inSettings)
         {
             // Serialize settings into passowrd-masked config file.
-            XmlSerializer p3ss2 = new XmlSerializer(typeof(ServiceSettings));
+            XmlSerializer settingsSerializer = new XmlSerializer(typeof(ServiceSettings));
 
             try
             {
@@ -239,7 +239,7 @@ namespace P3SS.Settings
 
                 FileStream fS = new FileStream(SETTINGS_FILE,
                                                FileMode.Create, FileAccess.Write);
-                p3ss2.Serialize(fS, inSettings);
+                settingsSerializer.Serialize(fS, inSettings);
                 fS.Flush();
                 fS.Close();
             }
