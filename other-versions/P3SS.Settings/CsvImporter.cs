@@ -27,57 +27,57 @@ namespace P3SS.Settings
 	    while (!reader.EndOfStream)
 	    {
 		Account account = new Account(defaultAccount);
-		string poll = reader.ReadLine();
-		string[] pollValues;
-		pollValues = poll.Split(',');
-		for (int i = 0; i < headerValues.Length && i < pollValues.Length; i++)
+		string record = reader.ReadLine();
+		string[] recordValues;
+		recordValues = record.Split(',');
+		for (int i = 0; i < headerValues.Length && i < recordValues.Length; i++)
 		{
-		    if (pollValues[i] != "")
+		    if (recordValues[i] != "")
 		    {
 			switch(headerValues[i])
 			{
 			    case "pop3username":
-				account.Pop3Account.Username = pollValues[i];
+				account.Pop3Account.Username = recordValues[i];
 				break;
 			    case "pop3password":
-				account.Pop3Account.Password = pollValues[i];
+				account.Pop3Account.Password = recordValues[i];
 				break;
 			    case "pop3address":
-				account.Pop3Account.Server = pollValues[i];
+				account.Pop3Account.Server = recordValues[i];
 				break;
 			    case "pop3port":
 				int pop3Port;
-				if (int.TryParse(pollValues[i], out pop3Port))
+				if (int.TryParse(recordValues[i], out pop3Port))
 				    account.Pop3Account.Port = pop3Port;
 				break;
 			    case "pop3leavemessages":
 				account.Pop3Account.LeaveMailOnServer =
-					convertStringToBool(pollValues[i],
+					convertStringToBool(recordValues[i],
 					account.Pop3Account.LeaveMailOnServer);
 				break;
 			    case "pop3apop":
 				account.Pop3Account.UseAPOP =
-					convertStringToBool(pollValues[i],
+					convertStringToBool(recordValues[i],
 					account.Pop3Account.UseAPOP);
 				break;
 			    case "pop3encryption":
 				account.Pop3Account.Encryption =
 					convertStringToEnum<EncryptionType>(
-					pollValues[i],
+					recordValues[i],
 					account.Pop3Account.Encryption);
 				break;
 			    case "smtpaddress":
-				account.SmtpAccount.Server = pollValues[i];
+				account.SmtpAccount.Server = recordValues[i];
 				break;
 			    case "smtpport":
 				int smtpPort;
-				if (int.TryParse(pollValues[i], out smtpPort))
+				if (int.TryParse(recordValues[i], out smtpPort))
 				    account.SmtpAccount.Port = smtpPort;
 				break;
 			    case "smtpforwardto":
 				account.SmtpAccount.ToFilter =
 					convertStringToEnum<EmailToFilter>(
-					pollValues[i],
+					recordValues[i],
 					account.SmtpAccount.ToFilter);
 				switch(account.SmtpAccount.ToFilter)
 				{
@@ -94,15 +94,15 @@ namespace P3SS.Settings
 				}
 				break;
 			    case "smtpemailaddress":
-				account.SmtpAccount.EmailAddress = pollValues[i];
+				account.SmtpAccount.EmailAddress = recordValues[i];
 				break;
 			    case "smtpdomainfilter":
-				account.SmtpAccount.DomainFilter = pollValues[i];
+				account.SmtpAccount.DomainFilter = recordValues[i];
 				break;
 			    case "smtpencryption":
 				account.SmtpAccount.Encryption =
 					convertStringToEnum<EncryptionType>(
-					pollValues[i],
+					recordValues[i],
 					account.SmtpAccount.Encryption);
 				break;
 			}
