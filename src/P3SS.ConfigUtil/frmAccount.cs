@@ -144,7 +144,7 @@ namespace P3SS.ConfigUtil
             this.optPop3EncryptionExplicit.TabStop = true;
             this.optPop3EncryptionExplicit.Text = "Explicit(TLS)";
             this.optPop3EncryptionExplicit.UseVisualStyleBackColor = true;
-            this.optPop3EncryptionExplicit.CheckedChanged += new System.EventHandler(this.chkPop3SSL_CheckedChanged);
+            this.optPop3EncryptionExplicit.CheckedChanged += new System.EventHandler(this.optPop3Encryption_CheckedChanged);
             // 
             // optPop3EncryptionImplicit
             // 
@@ -156,7 +156,7 @@ namespace P3SS.ConfigUtil
             this.optPop3EncryptionImplicit.TabStop = true;
             this.optPop3EncryptionImplicit.Text = "Implicit (SSL)";
             this.optPop3EncryptionImplicit.UseVisualStyleBackColor = true;
-            this.optPop3EncryptionImplicit.CheckedChanged += new System.EventHandler(this.chkPop3SSL_CheckedChanged);
+            this.optPop3EncryptionImplicit.CheckedChanged += new System.EventHandler(this.optPop3Encryption_CheckedChanged);
             // 
             // optPop3EncryptionNone
             // 
@@ -168,7 +168,7 @@ namespace P3SS.ConfigUtil
             this.optPop3EncryptionNone.TabStop = true;
             this.optPop3EncryptionNone.Text = "None";
             this.optPop3EncryptionNone.UseVisualStyleBackColor = true;
-            this.optPop3EncryptionNone.CheckedChanged += new System.EventHandler(this.chkPop3SSL_CheckedChanged);
+            this.optPop3EncryptionNone.CheckedChanged += new System.EventHandler(this.optPop3Encryption_CheckedChanged);
             // 
             // chkPop3LeaveMessages
             // 
@@ -726,7 +726,7 @@ namespace P3SS.ConfigUtil
             this.Close();
         }
 
-        private void chkPop3SSL_CheckedChanged(object sender, EventArgs e)
+        private void optPop3Encryption_CheckedChanged(object sender, EventArgs e)
         {
             if (this.optPop3EncryptionImplicit.Checked && this.txtPop3Port.Text == "110")
             {
