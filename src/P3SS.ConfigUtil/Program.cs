@@ -5,7 +5,6 @@ namespace P3SS.ConfigUtil
 {
     static class Program
     {
-        // Methods
         [STAThread]
         static void Main()
         {

@@ -511,7 +511,6 @@ namespace P3SS.ConfigUtil
             this.ResumeLayout(false);
         }
 
-        // Properties
         public Account MyAccount
         {
             get
@@ -520,7 +519,6 @@ namespace P3SS.ConfigUtil
             }
         }
 
-        // Methods
         public frmAccount(Account inMyAccount)
         {
             this.InitializeComponent();

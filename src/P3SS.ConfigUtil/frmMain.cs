@@ -157,7 +157,6 @@ namespace P3SS.ConfigUtil
             this.PerformLayout();
         }
 
-        // Methods
         public frmMain()
         {
             this.InitializeComponent();
