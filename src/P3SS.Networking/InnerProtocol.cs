@@ -89,7 +89,7 @@ namespace P3SS.Networking
 					}
 					catch(System.IO.IOException e)
 					{
-						if(e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).ErrorCode == 10035)
+						if(e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).SocketErrorCode == SocketError.WouldBlock)
 						{
 							Thread.Sleep(100);
 							success = false;
@@ -136,7 +136,7 @@ namespace P3SS.Networking
 				}
 				catch (System.IO.IOException e)
 				{
-					if(e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).ErrorCode == 10035)
+					if(e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).SocketErrorCode == SocketError.WouldBlock)
 					{
 						tcpClient.Client.Blocking = true;
 						incomplete = true;
@@ -208,7 +208,7 @@ namespace P3SS.Networking
 				}
 				catch(System.IO.IOException e)
 				{
-					if(errors < MAX_RECOVERABLE_ERRORS && e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).ErrorCode == 10060)
+					if(errors < MAX_RECOVERABLE_ERRORS && e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).SocketErrorCode == SocketError.TimedOut)
 					{
 						tcpClient.Client.Blocking = true;
 						Debug.WriteLine("Error #" + errors);
@@ -239,7 +239,7 @@ namespace P3SS.Networking
 				}
 				catch(System.IO.IOException e)
 				{
-					if(errors < MAX_RECOVERABLE_ERRORS && e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).ErrorCode == 10060)
+					if(errors < MAX_RECOVERABLE_ERRORS && e.InnerException != null && e.InnerException is SocketException && ((SocketException)e.InnerException).SocketErrorCode == SocketError.TimedOut)
 					{
 						tcpClient.Client.Blocking = true;
 						Debug.WriteLine("Error #" + errors);
@@ -289,7 +289,7 @@ namespace P3SS.Networking
 				}
 				catch (SocketException e)
 				{
-					if(e.ErrorCode != 10035)
+					if(e.SocketErrorCode != SocketError.WouldBlock)
 					{
 						hitException = true;
 					}
