@@ -64,7 +64,7 @@ namespace P3SS.Settings
 		
 		// read serialized file.
 		stream = new FileStream(SETTINGS_FILE, FileMode.Open, FileAccess.Read);
-		serviceSettings = (ServiceSettings)ser.Deserialize((Stream)stream);
+		serviceSettings = (ServiceSettings)ser.Deserialize(stream);
 		
 		// close file.
 		stream.Close();
