@@ -79,7 +79,7 @@ namespace P3SS.Networking
 		
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return (server + ":" + port + ":" + username).GetHashCode();
 		}
 	}
 	

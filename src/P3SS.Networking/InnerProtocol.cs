@@ -198,11 +198,11 @@ namespace P3SS.Networking
 			Boolean success = false;
 			String returnData="";
 			
+			WriteLine(command);
 			while(!success)
 			{
 				try
 				{
-					WriteLine(command);
 					returnData = ReadLine();
 					success = true;
 				}
@@ -229,11 +229,11 @@ namespace P3SS.Networking
 			Boolean success = false;
 			String returnData="";
 			
+			WriteLine(command);
 			while(!success)
 			{
 				try
 				{
-					WriteLine(command);
 					returnData = ReadUntil(condition);
 					success = true;
 				}
@@ -261,7 +261,15 @@ namespace P3SS.Networking
 				useSSL = true;
 			
 				sslStream = new SslStream(networkStream, false);
-				sslStream.AuthenticateAsClient(server);
+				try
+				{
+					sslStream.AuthenticateAsClient(server);
+				}
+				catch
+				{
+					tcpClient.Close();
+					throw;
+				}
 			}
 		}
 		

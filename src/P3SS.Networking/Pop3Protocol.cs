@@ -144,7 +144,7 @@ namespace P3SS.Networking
 		public Dictionary<int, String> GetUids()
 		{
 			//Splits into a list of parts for each line
-			Regex rex = new Regex(@"([0-9]+) (.+)");
+			Regex rex = new Regex(@"^([0-9]+) (.+)", RegexOptions.Multiline);
 
 			
 			Dictionary<int, String> retVal = new Dictionary<int, String>();

@@ -171,8 +171,18 @@ namespace P3SS.Networking
 			
 			if(fromAddressMatch.Success)
 			{
-				connect();
-				innerSubmitMail(toEmailAddress, fromAddressMatch.Groups[2].Value, mailToSubmit);
+				try
+				{
+					connect();
+					innerSubmitMail(toEmailAddress, fromAddressMatch.Groups[2].Value, mailToSubmit);
+				}
+				catch
+				{
+					//Close the connection that a refusal or an error left open
+					if(innerProtocol != null) innerProtocol.Close();
+					innerProtocol = null;
+					throw;
+				}
 				disconnect();
 			}
 			else

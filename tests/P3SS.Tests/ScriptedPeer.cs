@@ -21,6 +21,7 @@ namespace P3SS.Tests
         private readonly List<string> lines = new List<string>();
         private readonly string greeting;
         private readonly Func<string, string> answer;
+        private int endedConnections;
 
         public ScriptedPeer(string greeting, Func<string, string> answer)
         {
@@ -34,6 +35,12 @@ namespace P3SS.Tests
         public bool LineByLine { get; set; }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        /// <summary>Connections that have ended, closed by the client or by Dispose.</summary>
+        public int EndedConnections
+        {
+            get { lock (lines) return endedConnections; }
+        }
 
         public List<string> Lines
         {
@@ -93,6 +100,7 @@ namespace P3SS.Tests
             finally
             {
                 client.Close();
+                lock (lines) endedConnections++;
             }
         }
 
@@ -111,7 +119,8 @@ namespace P3SS.Tests
         /// <summary>
         /// A POP3 server holding the messages (UIDs "uid-1", "uid-2", ...), accepting USER/PASS with the
         /// password and any APOP (its test checks the digest), and keeping the messages on DELE; a null
-        /// message is never sent, so that the client's read times out.
+        /// message is never sent, so that the client's read times out. Its UIDL reply's status line holds
+        /// the number of messages, as some servers' does.
         /// </summary>
         public static ScriptedPeer Pop3(string password, params string[] messages)
         {
@@ -127,7 +136,7 @@ namespace P3SS.Tests
                     case "CAPA": return "+OK\r\nUIDL\r\n.\r\n";
                     case "STAT": return "+OK " + messages.Length + " " + messages.Sum(m => m.Length) + "\r\n";
                     case "UIDL":
-                        return "+OK\r\n" + string.Concat(messages.Select((m, i) => (i + 1) + " uid-" + (i + 1) + "\r\n")) + ".\r\n";
+                        return "+OK " + messages.Length + " messages\r\n" + string.Concat(messages.Select((m, i) => (i + 1) + " uid-" + (i + 1) + "\r\n")) + ".\r\n";
                     case "RETR":
                         string message = messages[int.Parse(words[1]) - 1];
                         return message == null ? null : "+OK message follows\r\n" + message + "\r\n.\r\n";

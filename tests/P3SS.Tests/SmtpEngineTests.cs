@@ -69,6 +69,7 @@ namespace P3SS.Tests
                 Assert.Equal("me@home.net", item.EmailAddress);
                 Assert.Equal("127.0.0.1:" + peer.Port, item.SMTPServer);
                 Assert.DoesNotContain("Body.", peer.Lines);
+                Assert.True(peer.WaitFor(lines => peer.EndedConnections == 1, 5000));
 
                 accepting = true;
                 engine.ResendFailedMail(item);
