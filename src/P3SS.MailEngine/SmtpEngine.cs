@@ -113,6 +113,7 @@ namespace P3SS.MailEngine
         public void SubmitAllMail(List<string> inMail)
         {
             int numberSent = 0;
+            int numberHandled = 0;
             var fromRegex = new Regex(@"From:.*?([a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]*)");
             try
             {
@@ -136,12 +137,15 @@ namespace P3SS.MailEngine
                         failedMessages.Add(mailItem);
                         logError("No from address", "");
                     }
+                    numberHandled++;
                 }
             }
             catch (Exception ex)
             {
-                failedMessages.AddRange(inMail);
+                //Queue the mail not yet sent or queued, and close the connection the error left open
+                failedMessages.AddRange(inMail.Skip(numberHandled));
                 RaiseSmtpErrorEvent(ex.Message);
+                Disconnect();
             }
 
             RaiseInformationMessage("Forwarded " + numberSent + " messages to SMTP account " + emailAddress + " " + ToString());
@@ -207,6 +211,9 @@ namespace P3SS.MailEngine
             {
                 logError("Server responded incorrectly to connection", serverResponse);
             }
+
+            if (!returnValue)
+                Disconnect();
 
             return returnValue;
         }

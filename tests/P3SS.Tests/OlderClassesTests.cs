@@ -49,6 +49,37 @@ namespace P3SS.Tests
         }
 
         [Fact]
+        public void SmtpEngine_WhenTheGreetingIsAnError_QueuesTheMailAndClosesTheConnection()
+        {
+            using (ScriptedPeer peer = new ScriptedPeer("554 No service\r\n", line => null))
+            {
+                SmtpEngine engine = new SmtpEngine() { Server = "127.0.0.1", Port = peer.Port, EmailAddress = "me@home.net" };
+
+                engine.SubmitAllMail(new List<string> { Pop3EngineTests.Message1 });
+
+                Assert.Single(engine.FailedMessages);
+                Assert.True(peer.WaitFor(lines => peer.EndedConnections == 1, 5000));
+            }
+        }
+
+        [Fact]
+        public void SmtpEngine_WhenAReplyTimesOut_QueuesOnlyTheMailNotSent_AndClosesTheConnection()
+        {
+            using (ScriptedPeer peer = ScriptedPeer.Smtp(rcpt => true))
+            {
+                // The second message's MAIL FROM gets no answer
+                int mailCommands = 0;
+                peer.Unanswered = line => line.StartsWith("MAIL") && ++mailCommands == 2;
+                SmtpEngine engine = new SmtpEngine() { Server = "127.0.0.1", Port = peer.Port, EmailAddress = "me@home.net" };
+
+                engine.SubmitAllMail(new List<string> { Pop3EngineTests.Message1, Pop3EngineTests.Message2 });
+
+                Assert.Equal(new[] { Pop3EngineTests.Message2 }, engine.FailedMessages);
+                Assert.True(peer.WaitFor(lines => peer.EndedConnections == 2, 5000));
+            }
+        }
+
+        [Fact]
         public void SmtpEngine_KeepsRefusedMail_AndRetryFailedMessagesSendsIt()
         {
             bool accepting = false;

@@ -34,6 +34,9 @@ namespace P3SS.Tests
         /// <summary>Sends the lines of a reply one write at a time, as some servers do.</summary>
         public bool LineByLine { get; set; }
 
+        /// <summary>Lines whose answer is held back, so that the client's read times out.</summary>
+        public Func<string, bool> Unanswered { get; set; }
+
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         /// <summary>Connections that have ended, closed by the client or by Dispose.</summary>
@@ -92,7 +95,7 @@ namespace P3SS.Tests
                 {
                     lock (lines) lines.Add(line);
                     string reply = answer(line);
-                    if (reply != null) write(stream, reply);
+                    if (reply != null && (Unanswered == null || !Unanswered(line))) write(stream, reply);
                 }
             }
             catch (IOException) { }
