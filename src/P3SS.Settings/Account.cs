@@ -109,7 +109,8 @@ namespace P3SS.Settings
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Equal accounts have equal settings, and so the same text
+            return this.ToString().GetHashCode();
         }
         #endregion
         #region STATE

@@ -24,11 +24,11 @@ namespace P3SS.Settings
 
             // Open file and perpare readers
             FileStream fStream = fi.Open(FileMode.Open, FileAccess.Read);
-            StreamReader fileReader = new StreamReader(fStream);
+            using StreamReader fileReader = new StreamReader(fStream);
 
             // Read headers
             string headersLine = fileReader.ReadLine();
-            string[] headers = headersLine.ToLower().Split(',');
+            string[] headers = (headersLine ?? "").ToLower().Split(',');
 
             Account thisAccount;
             string thisRecord;

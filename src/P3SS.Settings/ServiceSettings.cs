@@ -78,9 +78,15 @@ namespace P3SS.Settings
                 // Serialize data to file
                 FileStream uF = new FileStream(UIDL_FILE,
                                                FileMode.Create, FileAccess.Write);
-                uidlSerializer.Serialize(uF, uidlContainer);
-                uF.Flush();
-                uF.Close();
+                try
+                {
+                    uidlSerializer.Serialize(uF, uidlContainer);
+                    uF.Flush();
+                }
+                finally
+                {
+                    uF.Close();
+                }
             }
             catch { }
         }
@@ -184,7 +190,7 @@ namespace P3SS.Settings
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.DefaultAccount.GetHashCode() ^ this.Accounts.Count ^ this.MinutesBetweenChecks;
         }
 
         /// <summary>
@@ -239,9 +245,15 @@ namespace P3SS.Settings
 
                 FileStream fS = new FileStream(SETTINGS_FILE,
                                                FileMode.Create, FileAccess.Write);
-                settingsSerializer.Serialize(fS, inSettings);
-                fS.Flush();
-                fS.Close();
+                try
+                {
+                    settingsSerializer.Serialize(fS, inSettings);
+                    fS.Flush();
+                }
+                finally
+                {
+                    fS.Close();
+                }
             }
             catch
             { } // Silent fail upon non-permission to write

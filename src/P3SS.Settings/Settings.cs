@@ -153,13 +153,18 @@ namespace P3SS.Settings
                 // Open the settings file
                 FileStream newSettingsStream = new FileStream( SETTINGS_FILE, FileMode.Create );
 
-                // Serialize the settings
-                settingsSerializer.Serialize( newSettingsStream, inSettings );
+                try
+                {
+                    // Serialize the settings
+                    settingsSerializer.Serialize( newSettingsStream, inSettings );
 
-                newSettingsStream.Flush();
-
-                // Close the settings file
-                newSettingsStream.Close();
+                    newSettingsStream.Flush();
+                }
+                finally
+                {
+                    // Close the settings file
+                    newSettingsStream.Close();
+                }
             }
             catch
             {

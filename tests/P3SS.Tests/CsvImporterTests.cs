@@ -48,6 +48,10 @@ namespace P3SS.Tests
                 Assert.Equal("", accounts[2].SmtpAccount.EmailAddress);
                 Assert.Equal(EmailToFilter.AllToHeaders, accounts[3].SmtpAccount.ToFilter);
                 Assert.Equal("default@example.com", defaultAccount.SmtpAccount.EmailAddress);
+
+                // An empty file holds no accounts
+                File.WriteAllText(file, "");
+                Assert.Empty(CsvImporter.ImportFromCSV(file, defaultAccount));
             }
             finally
             {

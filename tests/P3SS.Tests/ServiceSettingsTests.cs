@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using P3SS.Engine;
 using P3SS.Networking;
@@ -51,6 +52,10 @@ namespace P3SS.Tests
                 ServiceSettings loaded = ServiceSettings.LoadSettings();
 
                 Assert.Equal(settings, loaded);
+                // Equal settings, accounts and protocols hash alike
+                Assert.Equal(settings.GetHashCode(), loaded.GetHashCode());
+                Assert.Contains(loaded.Accounts[0], new HashSet<Account>(settings.Accounts));
+                Assert.Equal(account.Pop3Account.Protocol.GetHashCode(), loaded.Accounts[0].Pop3Account.Protocol.GetHashCode());
                 Assert.Equal("pop-secret", loaded.Accounts[0].Pop3Account.Password);
                 Assert.DoesNotContain("pop-secret", File.ReadAllText(SettingsFilesKept.SettingsFile));
             }
