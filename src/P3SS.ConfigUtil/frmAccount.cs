@@ -373,7 +373,7 @@ namespace P3SS.ConfigUtil
             // txtSmtpPort
             // 
             this.txtSmtpPort.Location = new System.Drawing.Point(126, 123);
-            this.txtSmtpPort.MaxLength = 4;
+            this.txtSmtpPort.MaxLength = 5;
             this.txtSmtpPort.Name = "txtSmtpPort";
             this.txtSmtpPort.Size = new System.Drawing.Size(215, 20);
             this.txtSmtpPort.TabIndex = 14;
