@@ -16,12 +16,12 @@ namespace P3SS.Settings
 	    
 	    // open file.
 	    FileStream stream = file.Open(FileMode.Open, FileAccess.Read);
-	    StreamReader reader = new StreamReader(stream);
+	    using StreamReader reader = new StreamReader(stream);
 	    
 	    // read key.
 	    string header = reader.ReadLine();
 	    string[] headerValues;
-	    header = header.ToLower();
+	    header = (header ?? "").ToLower();
 	    headerValues = header.Split(',');
 	    
 	    while (!reader.EndOfStream)

@@ -100,12 +100,20 @@ namespace P3SS.Settings
 		FileStream stream = new FileStream(SETTINGS_FILE, FileMode.Create, FileAccess.Write);
 		
 		// write serialize donfiguration to file, close file.
-		ser.Serialize(stream, inSettings);
-		stream.Flush();
-		stream.Close();
+		try
+		{
+		    ser.Serialize(stream, inSettings);
+		    stream.Flush();
+		}
+		finally
+		{
+		    stream.Close();
+		}
 	    }
 	    catch
 	    {
+		// let the caller know that the settings were not saved.
+		throw;
 	    }
 	}
 	
